@@ -15,11 +15,11 @@ namespace DalraRio.InstaladorERP
 {
     public class FormInstalador : Form
     {
-        // ===== ENDPOINTS (hardcoded) =====
-        private const string CRM_URL = "https://crm.dalrario.example";          // CRM: descarga de config por código
-        private const string UPDATE_URL = "https://actualizar.dalrario.example/"; // Actualización pública: publish.zip por empresa
-        private const string BASE_PATH = @"C:\DalraRio";          // Donde se copia la config del cliente
-        private const string UPDATE_PATH = @"C:\DalraRio\Update"; // Carpeta donde se descomprime el paquete y se busca el setup
+        // ===== ENDPOINTS (variable de entorno del mismo nombre, o el valor fijo) =====
+        private static readonly string CRM_URL = Environment.GetEnvironmentVariable("CRM_URL") ?? "https://crm.dalrario.example";          // CRM: descarga de config por código
+        private static readonly string UPDATE_URL = Environment.GetEnvironmentVariable("UPDATE_URL") ?? "https://actualizar.dalrario.example/"; // Actualización pública: publish.zip por empresa
+        private static readonly string BASE_PATH = Environment.GetEnvironmentVariable("BASE_PATH") ?? @"C:\DalraRio";          // Donde se copia la config del cliente
+        private static readonly string UPDATE_PATH = Path.Combine(BASE_PATH, "Update"); // Carpeta donde se descomprime el paquete y se busca el setup
         private const string PUBLISH_ZIP = "publish.zip";            // Nombre del paquete con el sistema
         private const string SETUP_EXE = "setup.exe";                // Nombre del instalador dentro del paquete
 
@@ -183,11 +183,11 @@ namespace DalraRio.InstaladorERP
 
         private static void Extraer(string zip, string carpeta)
         {
-            var baseDir = Path.GetFullPath(carpeta).TrimEnd('\\') + "\\";
+            var baseDir = Path.GetFullPath(carpeta).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             using (var archive = ZipFile.OpenRead(zip))
                 foreach (ZipArchiveEntry entry in archive.Entries)
                 {
-                    var destino = Path.GetFullPath(Path.Combine(baseDir, entry.FullName.Replace('/', '\\')));
+                    var destino = Path.GetFullPath(Path.Combine(baseDir, entry.FullName.Replace('/', Path.DirectorySeparatorChar)));
                     if (!destino.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase)) continue; // zip-slip: descartar rutas que escapan de la carpeta destino
                     if (string.IsNullOrEmpty(entry.Name)) { Directory.CreateDirectory(destino); continue; } // entrada de carpeta
                     Directory.CreateDirectory(Path.GetDirectoryName(destino));

@@ -25,11 +25,12 @@ namespace DalraRio.Stubs
             {
                 var ctx = http.GetContext();
                 var partes = ctx.Request.Url.AbsolutePath.Trim('/').Split('/');
+                var publicado = Path.Combine(datos, "actualizar", partes[0], "publish.zip");
                 byte[] respuesta = null;
                 if (partes.Length == 2 && partes[0] == "instalar")
                     respuesta = Crm(Path.Combine(datos, "crm", partes[1]), ctx);
-                else if (partes.Length == 2 && partes[1] == "publish.zip" && File.Exists(Path.Combine(datos, "actualizar", partes[0], "publish.zip")))
-                    respuesta = File.ReadAllBytes(Path.Combine(datos, "actualizar", partes[0], "publish.zip"));
+                else if (partes.Length == 2 && partes[1] == "publish.zip" && File.Exists(publicado))
+                    respuesta = File.ReadAllBytes(publicado);
                 if (respuesta != null)
                 {
                     ctx.Response.ContentLength64 = respuesta.Length;   // el instalador muestra el porcentaje con esto

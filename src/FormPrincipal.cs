@@ -136,6 +136,7 @@ namespace DalraRio.InstaladorERP
                         r.EnsureSuccessStatusCode();
                         await Descargar(r, publish, "Descargando el sistema");
                     }
+                    if (Directory.Exists(UPDATE_PATH)) Directory.Delete(UPDATE_PATH, true); // sin restos de un paquete anterior: su setup.exe no se elige en lugar del nuevo
                     Directory.CreateDirectory(UPDATE_PATH);
                     Estado("Preparando la instalación...");
                     Extraer(publish, UPDATE_PATH);       // setup.exe queda en C:\DalraRio\Update (raíz del zip o en subcarpeta)

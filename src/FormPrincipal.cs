@@ -129,7 +129,7 @@ namespace DalraRio.InstaladorERP
 
                     // 2) Empresa → descarga {empresa}/publish.zip (paquete del sistema)
                     var publish = Path.Combine(Path.GetTempPath(), "publish_" + empresa + ".zip");
-                    var urlUp = UPDATE_URL.TrimEnd('/') + "/" + empresa + "/publish.zip";
+                    var urlUp = UPDATE_URL.TrimEnd('/') + "/" + empresa + "/" + PUBLISH_ZIP;
                     using (var r = await http.GetAsync(urlUp, HttpCompletionOption.ResponseHeadersRead))
                     {
                         if (r.StatusCode == HttpStatusCode.NotFound) throw new InstalacionException("Todavía no está publicada la versión del sistema para la empresa " + empresa + ". Avisanos y la habilitamos.");
